@@ -88,5 +88,41 @@ namespace DotNetHandler.Tests
             Assert.Equal(-2, handler("Fixture.dll"));
             Assert.Equal(-2, handler(Path.Combine(dir, "Missing.dll")));
         }
+
+        [Fact]
+        public void RegisterThenUnregister()
+        {
+            Assert.Equal(0, handler("-ri", fixture));
+            Assert.Equal("Fixture.Visible", inprocValue("Class"));
+            Assert.StartsWith("Fixture, Version=", inprocValue("Assembly"));
+            Assert.Equal(new Uri(fixture).AbsoluteUri, inprocValue("CodeBase"));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey("Fixture.Hidden"));
+            Assert.Equal(0, handler("-ru", fixture));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(clsidKey));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey("Fixture.Visible"));
+        }
+
+        [Fact]
+        public void RegisterWithGacInstallWritesNoCodeBase()
+        {
+            try
+            {
+                Assert.Equal(0, handler("-ri", "-gi", fixture));
+                Assert.Equal("Fixture.Visible", inprocValue("Class"));
+                Assert.Null(inprocValue("CodeBase"));
+                Assert.True(inGac());
+            }
+            finally
+            {
+                handler("-ru", "-gu", fixture);
+            }
+        }
+
+        [Fact]
+        public void AssemblyWithoutComTypesFails()
+        {
+            Assert.Equal(-3, handler("-ri", exe));
+            Assert.Equal(-4, handler("-ru", exe));
+        }
     }
 }
